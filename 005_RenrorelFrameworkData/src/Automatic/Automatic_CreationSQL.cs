@@ -1,6 +1,5 @@
 using System.Linq;
 
-using Renrorel.Framework.Core;
 
 namespace Renrorel.Framework.Data.Automatic {
     /// <summary>
