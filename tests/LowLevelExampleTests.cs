@@ -219,6 +219,7 @@ namespace Readers.Tests
     public void UhfCommandsWithNoTagInTheFieldReceiveNoData()
     {
       File.WriteAllText(Path.Combine(reader, "tags.txt"), "");
+      OnUi(() => Control<ComboBox>("comboUHFMemoryBank").SelectedIndex = 1);
       Click("buttonInitUHF");
       foreach (string button in new[] { "buttonGetEPC", "buttonGetTID", "buttonGetMemoryBank", "buttonGetTagsInField", "buttonGetMemoryFromMap" })
         Click(button);
