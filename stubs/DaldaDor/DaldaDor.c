@@ -99,9 +99,10 @@ static void give_bytes(const buffer *b, unsigned char *out, uint32_t *length)
 /* Two-call pattern for text: UTF-8 in, UTF-16 out, the length counting the terminator. */
 static void give_text(const char *utf8, uint16_t *out, uint32_t *length)
 {
-    uint16_t units[4096];
+    const unsigned char *s = (const unsigned char *)(utf8 ? utf8 : "");
+    uint16_t *units = malloc((strlen((const char *)s) + 1) * sizeof(uint16_t));
     uint32_t n = 0;
-    for (const unsigned char *s = (const unsigned char *)(utf8 ? utf8 : ""); *s && n < 4094;) {
+    while (*s) {
         uint32_t c = *s++;
         int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
         if (more) c &= 0x3F >> more;
@@ -115,6 +116,7 @@ static void give_text(const char *utf8, uint16_t *out, uint32_t *length)
     units[n++] = 0;
     if (out) memcpy(out, units, (n < *length ? n : *length) * sizeof(uint16_t));
     *length = n;
+    free(units);
 }
 
 /* ICAO 9303 check digit of the text: weights 7, 3, 1; A-Z count 10-35, '<' 0. */
