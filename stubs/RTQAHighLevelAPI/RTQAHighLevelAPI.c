@@ -222,8 +222,9 @@ int RTQAHL_ImageConvertFormat(int format, const unsigned char *in, int in_len, u
     return code;
 }
 
-int RTQAHL_NBM_Initialise(const char *doc_types_file, data_cb data_callback, event_cb event_callback,
-                          error_cb error_callback, progress_cb progress_callback, void *param)
+/* Replaces the callbacks and forgets the document types read before. */
+static void keep_callbacks(data_cb data_callback, event_cb event_callback, error_cb error_callback,
+                           progress_cb progress_callback, void *param)
 {
     on_data = data_callback;
     on_event = event_callback;
@@ -232,6 +233,13 @@ int RTQAHL_NBM_Initialise(const char *doc_types_file, data_cb data_callback, eve
     cb_param = param;
     if (doc_types) free_lines(doc_types, doc_type_count);
     doc_types = NULL;
+    doc_type_count = 0;
+}
+
+int RTQAHL_NBM_Initialise(const char *doc_types_file, data_cb data_callback, event_cb event_callback,
+                          error_cb error_callback, progress_cb progress_callback, void *param)
+{
+    keep_callbacks(data_callback, event_callback, error_callback, progress_callback, param);
     doc_type_count = read_lines(doc_types_file, &doc_types);
     initialised = doc_type_count >= 0;
     write_line(log_file, "NBM_Initialise %s: %d document types", doc_types_file ? doc_types_file : "(null)", doc_type_count);
@@ -330,14 +338,7 @@ int RTQAHL_NBM_SetDocumentQAResult(int pass)
 int RTQAHL_Terminate(void)
 {
     write_line(log_file, "Terminate");
-    on_data = NULL;
-    on_event = NULL;
-    on_error = NULL;
-    on_progress = NULL;
-    cb_param = NULL;
-    if (doc_types) free_lines(doc_types, doc_type_count);
-    doc_types = NULL;
-    doc_type_count = 0;
+    keep_callbacks(NULL, NULL, NULL, NULL, NULL);
     initialised = 0;
     RTQAHL_EnableLogging(0, 0, 0, NULL);
     RTQAHL_EnableAuditLogging(0, NULL);
