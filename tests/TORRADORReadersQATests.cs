@@ -58,7 +58,10 @@ namespace Readers.Tests
     {
       File.WriteAllLines(Path.Combine(document, "codeline.txt"), aCodelines);
       using (Bitmap vis = new Bitmap(8, 6, PixelFormat.Format24bppRgb))
+      {
+        vis.SetPixel(3, 2, Color.FromArgb(10, 120, 240));
         vis.Save(Path.Combine(document, "vis.bmp"), System.Drawing.Imaging.ImageFormat.Bmp);
+      }
     }
 
     object Only(DataType aType)
@@ -94,7 +97,9 @@ namespace Readers.Tests
       InitialiseAll();
       Assert.Equal(ErrorCode.NO_ERROR_OCCURRED, NonBlockingReader.NBM_QADocumentsPlacedOnScanner(0));
       Assert.Equal(new[] { "event DOCUMENT_PLACED", "progress 0", "progress 50", "progress 75", "progress 100", "event QA_COMPLETE" }, calls);
-      Assert.Equal(new Size(8, 6), ((Bitmap)Only(DataType.IMAGE_VIS)).Size);
+      Bitmap vis = (Bitmap)Only(DataType.IMAGE_VIS);
+      Assert.Equal(new Size(8, 6), vis.Size);
+      Assert.Equal(Color.FromArgb(10, 120, 240).ToArgb(), vis.GetPixel(3, 2).ToArgb());
       Assert.Equal(2, Only(DataType.MRZ_CODELINE_COUNT));
       MRZCodelineData[] counts = data.Where(d => d.Key == DataType.MRZ_CODELINE_CHAR_COUNT).Select(d => (MRZCodelineData)d.Value).ToArray();
       Assert.Equal(new[] { 1, 2 }, counts.Select(c => c.puCodelineNum));

@@ -67,7 +67,9 @@ namespace TORRADOR.Readers.QA.Example
     static void OnData(DataType aDataType, Object aData)
     {
       string text;
-      if (aData is Bitmap)
+      if (aData == null)
+        text = "null";
+      else if (aData is Bitmap)
         text = "Bitmap " + ((Bitmap)aData).Width + "x" + ((Bitmap)aData).Height;
       else if (aData is MRZCodelineData)
       {

@@ -8,6 +8,10 @@
  *   RTQA_SCANNER_DOCUMENT, holding any of vis.bmp, ir.bmp, uv.bmp and codeline.txt (its MRZ,
  *   one codeline a line).
  * Callbacks are made on the calling thread. Image conversion is handed to ImageMagick's MagickWand.
+ * The document's images reach the data callback as 24-bit PNG with a resolution set: the library
+ * copies each image into a Bitmap with the decoded image's resolution, and libgdiplus (Mono's
+ * System.Drawing) reads every BMP's resolution as 0, which that copy can't take, so a BMP would
+ * arrive blank.
  */
 #include <stdarg.h>
 #include <stdint.h>
@@ -197,6 +201,24 @@ int RTQAHL_GetErrorMessage(int code, char *text, int *length)
     return NO_ERROR_OCCURRED;
 }
 
+/* The image converted by MagickWand to the named format, 24-bit without alpha, with a resolution
+ * (72 dpi where the image has none); NULL when it can't be read or written. */
+static unsigned char *convert_image(const unsigned char *in, size_t in_len, const char *format, size_t *size)
+{
+    unsigned char *blob = NULL;
+    double x = 0, y = 0;
+    MagickWandGenesis();
+    MagickWand *wand = NewMagickWand();
+    if (MagickReadImageBlob(wand, in, in_len) && MagickGetImageResolution(wand, &x, &y) &&
+        (x > 0 && y > 0 ? MagickTrue : MagickSetImageUnits(wand, PixelsPerInchResolution) &&
+                                       MagickSetImageResolution(wand, 72, 72)) &&
+        MagickSetImageAlphaChannel(wand, DeactivateAlphaChannel) && MagickSetImageType(wand, TrueColorType) &&
+        MagickSetImageFormat(wand, format))
+        blob = MagickGetImageBlob(wand, size);
+    DestroyMagickWand(wand);
+    return blob;
+}
+
 int RTQAHL_ImageConvertFormat(int format, const unsigned char *in, int in_len, unsigned char *out, int *out_len)
 {
     static const char *names[FORMAT_COUNT] = {NULL, "BMP3", "JPEG", "PNG24", "TIFF"};
@@ -204,15 +226,8 @@ int RTQAHL_ImageConvertFormat(int format, const unsigned char *in, int in_len, u
     size_t size = in_len;
     int code = NO_ERROR_OCCURRED;
     if (format < 0 || format >= FORMAT_COUNT || !in || in_len <= 0 || !out_len) return report(ERROR_INVALID_PARAMETER);
-    if (format != FORMAT_NONE) {
-        MagickWandGenesis();
-        MagickWand *wand = NewMagickWand();
-        if (MagickReadImageBlob(wand, in, in_len) && MagickSetImageAlphaChannel(wand, DeactivateAlphaChannel) &&
-            MagickSetImageType(wand, TrueColorType) && MagickSetImageFormat(wand, names[format]))
-            blob = MagickGetImageBlob(wand, &size);
-        DestroyMagickWand(wand);
-        if (!blob) return report(ERROR_IMAGE_CONVERSION_FAILED);
-    }
+    if (format != FORMAT_NONE && !(blob = convert_image(in, in_len, names[format], &size)))
+        return report(ERROR_IMAGE_CONVERSION_FAILED);
     if (out && *out_len < (int)size)
         code = ERROR_STRING_BUFFER_TOO_SMALL;
     else if (out)
@@ -279,11 +294,14 @@ int RTQAHL_NBM_QADocumentsPlacedOnScanner(int doc_type)
     snprintf(path, sizeof path, "%s/codeline.txt", folder ? folder : "");
     count = folder ? read_lines(path, &lines) : -1;
     unsigned char *image_bytes[3];
-    long image_len[3];
+    size_t image_len[3];
     for (int i = 0; i < 3; i++) {
+        long len;
         snprintf(path, sizeof path, "%s/%s", folder ? folder : "", images[i]);
-        image_bytes[i] = folder ? read_file(path, &image_len[i]) : NULL;
-        found |= image_bytes[i] != NULL;
+        unsigned char *bmp = folder ? read_file(path, &len) : NULL;
+        found |= bmp != NULL;
+        image_bytes[i] = bmp ? convert_image(bmp, len, "PNG24", &image_len[i]) : NULL;
+        free(bmp);
     }
     if (count < 0 && !found) return report(ERROR_NO_DOCUMENT);
     if (count < 0) count = 0;
@@ -293,7 +311,7 @@ int RTQAHL_NBM_QADocumentsPlacedOnScanner(int doc_type)
     for (int i = 0; i < 3; i++) {
         if (!image_bytes[i]) continue;
         data(IMAGE_VIS + i, (int)image_len[i], image_bytes[i]);
-        free(image_bytes[i]);
+        MagickRelinquishMemory(image_bytes[i]);
     }
     progress(50);
 
