@@ -24,6 +24,7 @@ namespace Readers.Tests
     const string Codeline2 = "L898902C36UTO7408122F1204159ZE184226B<<<<<10";
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
     readonly string reader = Path.Combine(Path.GetTempPath(), "reader-" + Guid.NewGuid().ToString("N"));
+    readonly string previousReader = Environment.GetEnvironmentVariable("TORRADOR_READER_DIR");
     readonly string log = Path.GetFullPath("LowLevelExample.Net.log");
     readonly long logStart;
     readonly Thread ui;
@@ -69,6 +70,8 @@ namespace Readers.Tests
     {
       OnUi(() => { form.Close(); return 0; });
       ui.Join(10000);
+      Directory.Delete(reader, true);
+      Environment.SetEnvironmentVariable("TORRADOR_READER_DIR", previousReader);
     }
 
     static void Wait(Func<bool> aCondition)

@@ -58,6 +58,7 @@ namespace Readers.Tests
         public void Dispose()
         {
             connection.Close();
+            File.Delete(file);
         }
 
         object Execute(string sql)

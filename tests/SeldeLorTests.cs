@@ -8,10 +8,11 @@ using Xunit;
 namespace Readers.Tests
 {
 	// Each test reads a card folder of its own through SeldeLor on the DaldaDor stand-in.
-	public class SeldeLorTests
+	public class SeldeLorTests : IDisposable
 	{
 		const string MrzInfos = "L898902C3674081221204159";
 		readonly string card = Path.Combine(Path.GetTempPath(), "card-" + Guid.NewGuid().ToString("N"));
+		readonly string previousCard = Environment.GetEnvironmentVariable("DALDADOR_CARD_DIR");
 		readonly SeldeLor.SeldeLor reader;
 
 		public SeldeLorTests()
@@ -25,6 +26,12 @@ namespace Readers.Tests
 				File.WriteAllBytes(Path.Combine(card, file), Encoding.ASCII.GetBytes("content of " + file));
 			Environment.SetEnvironmentVariable("DALDADOR_CARD_DIR", card);
 			reader = new SeldeLor.SeldeLor();
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(card, true);
+			Environment.SetEnvironmentVariable("DALDADOR_CARD_DIR", previousCard);
 		}
 
 		void Write(string aFile, string aText)

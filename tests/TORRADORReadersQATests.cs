@@ -26,6 +26,7 @@ namespace Readers.Tests
     const string Td3Line1 = "P<UTOERIKSSON<<ANNA<MARIA<<<<<<<<<<<<<<<<<<<";
     const string Td3Line2 = "L898902C36UTO7408122F1204159ZE184226B<<<<<10";
     readonly string folder = Path.Combine(Path.GetTempPath(), "qa-" + Guid.NewGuid().ToString("N"));
+    readonly string previousDocument = Environment.GetEnvironmentVariable("RTQA_SCANNER_DOCUMENT");
     readonly string docTypes;
     readonly string document;
     readonly List<KeyValuePair<DataType, object>> data = new List<KeyValuePair<DataType, object>>();
@@ -43,6 +44,8 @@ namespace Readers.Tests
     public void Dispose()
     {
       Reader.Terminate();
+      Directory.Delete(folder, true);
+      Environment.SetEnvironmentVariable("RTQA_SCANNER_DOCUMENT", previousDocument);
     }
 
     ErrorCode InitialiseAll()

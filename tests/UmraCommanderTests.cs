@@ -7,15 +7,21 @@ using Xunit;
 
 namespace Readers.Tests
 {
-    public class UmraCommanderTests
+    public class UmraCommanderTests : IDisposable
     {
         static readonly string BuildDir = AppDomain.CurrentDomain.BaseDirectory;
+        string made;
+
+        public void Dispose()
+        {
+            if (made != null) Directory.Delete(made, true);
+        }
 
         // Copies the Commander (and the UI stand-in when asked) into a folder of its own and runs it
         // there with the given console input.
-        static string RunCommander(bool withUi, string input, out string folder)
+        string RunCommander(bool withUi, string input, out string folder)
         {
-            folder = Path.Combine(Path.GetTempPath(), "umra-" + Guid.NewGuid().ToString("N"));
+            folder = made = Path.Combine(Path.GetTempPath(), "umra-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             File.Copy(Path.Combine(BuildDir, "Evtanix.Umra.Commander.exe"), Path.Combine(folder, "Evtanix.Umra.Commander.exe"));
             if (withUi)

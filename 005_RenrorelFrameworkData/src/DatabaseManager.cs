@@ -42,8 +42,7 @@ namespace Renrorel.Framework.Data
             if (type == typeof(bool)) return FieldType.BOOLEAN;
             if (type == typeof(DateTime)) return FieldType.DATETIME;
             if (type == typeof(decimal)) return FieldType.DECIMAL;
-            if (type == typeof(double)) return FieldType.DOUBLE;
-            if (type == typeof(float)) return FieldType.REAL;
+            if (type == typeof(double) || type == typeof(float)) return FieldType.DOUBLE;
             if (type == typeof(byte[])) return FieldType.BLOB;
             return FieldType.NONE;
         }
