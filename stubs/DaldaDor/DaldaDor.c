@@ -47,14 +47,11 @@ static void clear(buffer *b)
     b->length = 0;
 }
 
-/* The whole file in the card folder, or an empty buffer when the card lacks it. */
-static buffer card_file(const char *name)
+/* The whole file, NUL-terminated, or an empty buffer when it can't be read. */
+static buffer read_whole(const char *path)
 {
-    const char *dir = getenv("DALDADOR_CARD_DIR");
-    char path[4096];
     buffer b = {NULL, 0};
-    snprintf(path, sizeof path, "%s/%s", dir ? dir : "", name);
-    FILE *f = dir ? fopen(path, "rb") : NULL;
+    FILE *f = path ? fopen(path, "rb") : NULL;
     if (!f) return b;
     fseek(f, 0, SEEK_END);
     long size = ftell(f);
@@ -66,19 +63,33 @@ static buffer card_file(const char *name)
     return b;
 }
 
-static int card_has(const char *name)
-{
-    buffer b = card_file(name);
-    int has = b.bytes != NULL;
-    clear(&b);
-    return has;
-}
-
 static int file_exists(const char *path)
 {
     FILE *f = path ? fopen(path, "rb") : NULL;
     if (f) fclose(f);
     return f != NULL;
+}
+
+/* The file's path in the card folder, or NULL when there is no card folder. */
+static const char *card_path(const char *name, char *path, size_t size)
+{
+    const char *dir = getenv("DALDADOR_CARD_DIR");
+    if (!dir) return NULL;
+    snprintf(path, size, "%s/%s", dir, name);
+    return path;
+}
+
+/* The whole file in the card folder, or an empty buffer when the card lacks it. */
+static buffer card_file(const char *name)
+{
+    char path[4096];
+    return read_whole(card_path(name, path, sizeof path));
+}
+
+static int card_has(const char *name)
+{
+    char path[4096];
+    return file_exists(card_path(name, path, sizeof path));
 }
 
 /* A text file's content, line ends at its end removed. */
@@ -321,17 +332,8 @@ uint8_t calculateChecksum(const char *data)
 void getCountryNameL(const unsigned char *code, uint16_t *data, uint32_t *length)
 {
     char key[32], name[256] = "";
-    FILE *f = fopen(ISO_3166_FILE, "rb");
-    char *json = NULL;
-    long size = 0;
-    if (f) {
-        fseek(f, 0, SEEK_END);
-        size = ftell(f);
-        rewind(f);
-        json = calloc(size + 1, 1);
-        size = (long)fread(json, 1, size, f);
-        fclose(f);
-    }
+    buffer file = read_whole(ISO_3166_FILE);
+    char *json = (char *)file.bytes;
     snprintf(key, sizeof key, "\"alpha_3\": \"%c%c%c\"", code[0], code[1], code[2]);
     char *entry = json ? strstr(json, key) : NULL;
     char *end = entry ? strchr(entry, '}') : NULL;
@@ -341,7 +343,7 @@ void getCountryNameL(const unsigned char *code, uint16_t *data, uint32_t *length
         size_t n = strcspn(value, "\"");
         snprintf(name, sizeof name, "%.*s", (int)(n < sizeof name ? n : sizeof name - 1), value);
     }
-    free(json);
+    clear(&file);
     give_text(name, data, length);
 }
 

@@ -99,7 +99,7 @@ namespace TORRADOR.Readers.Modules
     /// </summary>
     internal static ErrorCode Queue(bool aWait, WaitHandle aWaitHandle, Action aJob)
     {
-      ManualResetEvent done = new ManualResetEvent(false);
+      ManualResetEvent done = aWait ? new ManualResetEvent(false) : null;
       prQueue.Add(() =>
       {
         try { aJob(); }
@@ -107,10 +107,11 @@ namespace TORRADOR.Readers.Modules
         {
           EventWaitHandle handle = aWaitHandle as EventWaitHandle;
           if (handle != null) handle.Set();
-          done.Set();
+          if (done != null) done.Set();
         }
       });
-      if (aWait) done.WaitOne();
+      if (done != null)
+        using (done) done.WaitOne();
       return ErrorCode.NO_ERROR_OCCURRED;
     }
 
