@@ -266,6 +266,12 @@ namespace Readers.Tests
       Assert.Null(Convert(DataType.RFID_DG1_FILE, new byte[] { 1 }, 0));
       Assert.Equal(TriState.UNKNOWN, Convert(DataType.RFID_BAC_STATUS, BitConverter.GetBytes(2)));
       Assert.Null(Convert(DataType.IMAGE_UV, new byte[] { 1, 2, 3 }));
+      using (MemoryStream argb = new MemoryStream())
+      using (Bitmap image = new Bitmap(2, 2, PixelFormat.Format32bppArgb))
+      {
+        image.Save(argb, System.Drawing.Imaging.ImageFormat.Png);
+        Assert.Null(Convert(DataType.IMAGE_UV, argb.ToArray()));
+      }
 
       MRZCodelineData count = (MRZCodelineData)ConvertCodeline(DataType.MRZ_CODELINE_BAD_CHAR_COUNT, 3, BitConverter.GetBytes(12));
       Assert.Equal(3, count.puCodelineNum);

@@ -222,6 +222,9 @@ namespace TORRADOR.Readers.QA.Interop
             }
             catch (Exception)
             {
+                if (bitmapImage != null)
+                    bitmapImage.Dispose();
+                bitmapImage = null;
             }
 
             if (tempImage != null)
