@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Renrorel.Framework.Data;
 using Renrorel.Framework.Data.Automatic;
+using Renrorel.Framework.Data.Converting;
 using Xunit;
 
 namespace Readers.Tests
@@ -117,6 +118,7 @@ namespace Readers.Tests
             Assert.False(banana.IsNew);
             Assert.Null(other.GetItemByID(3));
             Assert.True(other.UpdateItem(banana));
+            Assert.Throws<SQLiteException>(() => other.LoadItemsFromDataBase("NoSuchColumn = 1"));
         }
 
         [Fact]
@@ -182,11 +184,17 @@ namespace Readers.Tests
             Assert.Equal("name", name.GetFieldName());
             Assert.Equal("[order date]", new FieldInfo(" order date ").GetFieldName());
             Assert.Equal("[Select]", new FieldInfo("Select").GetFieldName());
-            Assert.Equal(DbType.AnsiStringFixedLength, name.GetDbType());
+            Assert.Equal(DbType.AnsiString, name.GetDbType());
             Assert.Equal(DbType.Int32, new FieldInfo("x", FieldType.BLOB).GetDbType());
             Assert.True(id.CompareTo(name) < 0);
             Assert.True(name.CompareTo(id) > 0);
             Assert.Equal(0, name.CompareTo(new FieldInfo("other")));
+
+            Execute("CREATE TABLE tblDefaults (" + new FieldInfo("Note", FieldType.TEXT, 20, false, false, true, "it's") + ", "
+                + new FieldInfo("Order", FieldType.INTEGER, 255, false, false, true, 5) + ", Other INTEGER)");
+            Execute("INSERT INTO tblDefaults (Other) VALUES (1)");
+            Assert.Equal("it's", Execute("SELECT Note FROM tblDefaults"));
+            Assert.Equal(5L, Execute("SELECT [Order] FROM tblDefaults"));
         }
 
         [Fact]
@@ -202,6 +210,11 @@ namespace Readers.Tests
             Assert.Equal(FieldType.DECIMAL, DatabaseManager.GetCorrespondingType(typeof(decimal)));
             Assert.Equal(FieldType.BLOB, DatabaseManager.GetCorrespondingType(typeof(byte[])));
             Assert.Equal(FieldType.NONE, DatabaseManager.GetCorrespondingType(typeof(object)));
+
+            // Mono has no OLE DB, so reading the Access file fails: the failure comes back as false.
+            DatabaseConvertor convertor = new DatabaseConvertor(Path.ChangeExtension(file, ".mdb"), Path.ChangeExtension(file, ".converted"));
+            Assert.False(convertor.Convert(out string message));
+            Assert.NotEmpty(message);
         }
     }
 }

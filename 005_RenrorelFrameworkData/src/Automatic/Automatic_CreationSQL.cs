@@ -93,8 +93,8 @@ namespace Renrorel.Framework.Data.Automatic {
         }
         public string GetCreationString() {
             string str = "";
-            str += FieldName;
-            // Auto-numbered columns get no size. For example, FieldName "name", VARCHAR, size 255
+            str += GetFieldName();
+            // The name is written as GetFieldName gives it, and auto-numbered columns get no size. For example, FieldName "name", VARCHAR, size 255
             // and NotNull give "name VARCHAR (255) NOT NULL", while an auto-numbered INTEGER key
             // "id" gives "id INTEGER PRIMARY KEY AUTOINCREMENT".
             str += " " + GetDBTypeName() + (AutoIncrement ? "" : " (" + Size + ")");
@@ -102,7 +102,9 @@ namespace Renrorel.Framework.Data.Automatic {
             str += AutoIncrement ? " AUTOINCREMENT" : "";
             str += Unique ? " UNIQUE" : "";
             str += NotNull ? " NOT NULL" : "";
-            str += Default ? " DEFAULT" : "";
+            // A text default is quoted, its quotes doubled; any other is written invariantly.
+            str += Default ? " DEFAULT " + (DefaultValue is string ? "'" + DefaultValue.ToString().Replace("'", "''") + "'"
+                : System.Convert.ToString(DefaultValue ?? "NULL", System.Globalization.CultureInfo.InvariantCulture)) : "";
             return str;
         }
         public string GetFieldName() {
@@ -112,7 +114,7 @@ namespace Renrorel.Framework.Data.Automatic {
             string str = FieldName.Trim();
             bool flag = false;
             if (str.Contains(" ")) flag = true;
-            if (!flag) if (DatabaseManager.Keywords.Contains(FieldName.ToUpper())) flag = true;
+            if (!flag) if (DatabaseManager.Keywords.Contains(str.ToUpper())) flag = true;
             if (flag) str = "[" + str + "]";
 
             return str;
@@ -139,7 +141,7 @@ namespace Renrorel.Framework.Data.Automatic {
                 case FieldType.STRING: return System.Data.DbType.StringFixedLength;
                 case FieldType.TEXT: return System.Data.DbType.String;
                 case FieldType.TIME: return System.Data.DbType.Time;
-                case FieldType.VARCHAR: return System.Data.DbType.AnsiStringFixedLength;
+                case FieldType.VARCHAR: return System.Data.DbType.AnsiString;
                 default: return System.Data.DbType.Int32;
             }
         }

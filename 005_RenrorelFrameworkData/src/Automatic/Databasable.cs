@@ -316,38 +316,45 @@ namespace Renrorel.Framework.Data.Automatic
             }
 
             System.Data.SQLite.SQLiteCommand CMD = new System.Data.SQLite.SQLiteCommand(query, this.DBConnection);
-            foreach (FieldWithValue fieldV in valuedFields)
+            try
             {
-                if (fieldV.FieldInfo.FieldName.ToLower() == "id")
-                { }
-                else
-                CMD.Parameters.Add("@" + BasicName + fieldV.FieldInfo.FieldName, fieldV.FieldInfo.GetDbType()).Value = fieldV.Value;
-            }
-            if (this.DBTransaction != null)
-                CMD.Transaction = this.DBTransaction;
-            CMD.ExecuteNonQuery();
-
-            if (wasNew)
-            {
-                CMD = DBConnection.CreateCommand();
-                CMD.CommandText = "SELECT last_insert_rowid() FROM tbl" + MultipleName;
-                Object o = CMD.ExecuteScalar();
-                CMD.CommandText = "SELECT " + BasicName + "ID FROM tbl" + MultipleName + " WHERE rowid=" + o.ToString();
-                o = CMD.ExecuteScalar();
-                Type t = o.GetType();
-                if (o != DBNull.Value)
-                    ID = (int)(Int64)o;
-
-                Console.Write(t.ToString());
-                if (Manager != null)
+                foreach (FieldWithValue fieldV in valuedFields)
                 {
-                    System.Reflection.MethodInfo add = Manager.GetType().GetMethod("AddItem");
-                    add.Invoke(Manager, new object[] { this });
+                    if (fieldV.FieldInfo.FieldName.ToLower() == "id")
+                    { }
+                    else
+                    CMD.Parameters.Add("@" + BasicName + fieldV.FieldInfo.FieldName, fieldV.FieldInfo.GetDbType()).Value = fieldV.Value;
                 }
+                if (this.DBTransaction != null)
+                    CMD.Transaction = this.DBTransaction;
+                CMD.ExecuteNonQuery();
 
-                IsNew = false;
+                if (wasNew)
+                {
+                    CMD.Dispose();
+                    CMD = DBConnection.CreateCommand();
+                    CMD.CommandText = "SELECT last_insert_rowid() FROM tbl" + MultipleName;
+                    Object o = CMD.ExecuteScalar();
+                    CMD.CommandText = "SELECT " + BasicName + "ID FROM tbl" + MultipleName + " WHERE rowid=" + o.ToString();
+                    o = CMD.ExecuteScalar();
+                    Type t = o.GetType();
+                    if (o != DBNull.Value)
+                        ID = (Int64)o;
+
+                    Console.Write(t.ToString());
+                    if (Manager != null)
+                    {
+                        System.Reflection.MethodInfo add = Manager.GetType().GetMethod("AddItem");
+                        add.Invoke(Manager, new object[] { this });
+                    }
+
+                    IsNew = false;
+                }
             }
-            CMD.Dispose();
+            finally
+            {
+                CMD.Dispose();
+            }
             if(wasNew)
             OnInsertion();
             this.OnSave();
@@ -381,6 +388,7 @@ namespace Renrorel.Framework.Data.Automatic
             this.BeforeDelete();
             System.Data.SQLite.SQLiteCommand CMD = new System.Data.SQLite.SQLiteCommand("DELETE FROM tbl"+ MultipleName +" WHERE " + BasicName + "ID=" + ID.ToString(), DBConnection);
             CMD.ExecuteNonQuery();
+            CMD.Dispose();
             if (Manager != null)
             {
                System.Reflection.MethodInfo remove = Manager.GetType().GetMethod("RemoveItem");

@@ -140,8 +140,9 @@ namespace Renrorel.Framework.Data.Automatic
             {
                 dbda.Fill(dt);
             }
-            catch (Exception)
+            finally
             {
+                dbda.Dispose();
             }
 
             foreach (DataRow row in dt.Rows)

@@ -82,21 +82,30 @@ namespace Renrorel.Framework.Data.Converting
             catch { }
             // Only Access2003ToSQLite does any work; any other value returns true with an empty
             // message and copies nothing.
+            // A failure of the conversion returns false with its message.
             switch (ConvertingType)
             {
                 case ConvertingType.Access2003ToSQLite:
-                    return ConvertAccess2003ToSQLite(out errorMessage);
+                    try
+                    {
+                        return ConvertAccess2003ToSQLite(out errorMessage);
+                    }
+                    catch (Exception ex)
+                    {
+                        errorMessage = ex.Message;
+                        return false;
+                    }
             }
             errorMessage = "";
             return true;
         }
         private bool ConvertAccess2003ToSQLite(out string errorMessage)
         {
-            OleDbConnection sourceCnn = ConnectionCreator.CreateAccess2003Connection(SourceDBLocation,
+            using OleDbConnection sourceCnn = ConnectionCreator.CreateAccess2003Connection(SourceDBLocation,
                 SourceDBUsername, SourceDBPassword);
             sourceCnn.Open();
             
-            SQLiteConnection destCnn = ConnectionCreator.CreateSQLite3Connection(DestinationDBLocation, DestinationDBUsername, DestinationDBPassword);
+            using SQLiteConnection destCnn = ConnectionCreator.CreateSQLite3Connection(DestinationDBLocation, DestinationDBUsername, DestinationDBPassword);
             destCnn.Open();
 
              // Only entries whose Table_Type is "table" (any case) are copied, which leaves out
@@ -127,18 +136,17 @@ namespace Renrorel.Framework.Data.Converting
                         string fieldName = myField["ColumnName"].ToString();
 
                         FieldType fieldType = DatabaseManager.GetCorrespondingType((Type)myField["DataType"]);
-                        // NumericScale is unboxed as short; a column whose metadata holds another
+                        // ColumnSize is unboxed as int; a column whose metadata holds another
                         // type or DBNull throws here.
-                        int size = (short)myField["NumericScale"];
+                        int size = (int)myField["ColumnSize"];
                         bool isPrimary = (bool)myField["IsKey"];
                         bool isAutoIncrement = (bool)myField["IsAutoIncrement"];
                         bool isNotNull = !((bool)myField["AllowDBNull"]);
                         bool isUnique = (bool)myField["IsUnique"];
 
-                        // A key column is always declared INTEGER whatever its source type, so a
-                        // text key is created as an INTEGER column.
+                        // A key column keeps its source type, so a text key stays a text column.
                         FieldInfo field = new FieldInfo(
-                            fieldName, isPrimary ? FieldType.INTEGER : fieldType,
+                            fieldName, fieldType,
                             size, isPrimary, isAutoIncrement, false, null, isNotNull, isUnique);
                         fields.Add(field);
                     }
@@ -162,7 +170,7 @@ namespace Renrorel.Framework.Data.Converting
 
                 // One transaction per table, so each table's rows are committed together and not
                 // one write per insert.
-                SQLiteTransaction trans = destCnn.BeginTransaction();
+                using SQLiteTransaction trans = destCnn.BeginTransaction();
 
 
                 using (OleDbDataAdapter oledbAdapter = new OleDbDataAdapter("Select * from [" + table + "]", sourceCnn))
@@ -172,7 +180,7 @@ namespace Renrorel.Framework.Data.Converting
                     oledbAdapter.Fill(dt);
                     foreach (DataRow myField in dt.Rows)
                     {
-                        SQLiteCommand cmd = new SQLiteCommand();
+                        using SQLiteCommand cmd = new SQLiteCommand();
 
 
                         List<FieldWithValue> fieldsWithValues = new List<FieldWithValue>();
@@ -190,15 +198,15 @@ namespace Renrorel.Framework.Data.Converting
                         string queryString = "INSERT INTO [" + table + "] (";
                         foreach (FieldWithValue fv in fieldsWithValues)
                         {
-                            // Column names go in unbracketed while the table name is bracketed, so
-                            // names with spaces or reserved words break the statement.
-                            queryString += fv.FieldInfo.FieldName + ",";
+                            // Column names are bracketed as GetFieldName gives them, so names with
+                            // spaces or reserved words stay whole.
+                            queryString += fv.FieldInfo.GetFieldName() + ",";
                         }
                         queryString = queryString.Remove(queryString.Length - 1, 1);
                         queryString += ") values(";
                         foreach (FieldWithValue fv in fieldsWithValues)
                         {
-                            queryString += "@" +fv.FieldInfo.FieldName + ",";
+                            queryString += "@p" + fieldsWithValues.IndexOf(fv) + ",";
                         }
                         queryString = queryString.Remove(queryString.Length - 1, 1);
                         queryString += ")";
@@ -208,9 +216,9 @@ namespace Renrorel.Framework.Data.Converting
 
                         foreach (FieldWithValue fv in fieldsWithValues)
                         {
-                            // Parameter names follow the column names, so for columns A and B the
-                            // text reads "(A,B) values(@A,@B)".
-                            cmd.Parameters.Add("@" + fv.FieldInfo.FieldName,
+                            // Parameter names follow the column positions, so for columns A and B
+                            // the text reads "(A,B) values(@p0,@p1)".
+                            cmd.Parameters.Add("@p" + fieldsWithValues.IndexOf(fv),
                                 fv.FieldInfo.GetDbType()).Value = fv.Value;
                         }
                         cmd.ExecuteNonQuery();
