@@ -183,12 +183,15 @@ namespace Readers.Tests
     }
 
     [Fact]
-    public void UhfInitialiseWithNoReaderFolderShowsTheErrorCode()
+    public void InitialiseWithNoReaderFolderShowsTheErrorCode()
     {
       Environment.SetEnvironmentVariable("TORRADOR_READER_DIR", Path.Combine(reader, "missing"));
       new Thread(() => Click("buttonInitUHF")).Start();
       Assert.Equal(new[] { "Unable to initialise - ErrorCode [ERROR_FILE_NOT_FOUND]" }, CloseMessageBoxes(1));
       Assert.False(UHF.IsInitialised());
+      new Thread(() => Click("Initialise")).Start();
+      Assert.Equal(new[] { "Unable to initialise - ErrorCode [ERROR_FILE_NOT_FOUND]" }, CloseMessageBoxes(1));
+      Assert.DoesNotContain("signal READY", LogSinceStart());
     }
 
     [Fact]

@@ -48,7 +48,7 @@ namespace LowLevelExample.NET
 
         /// <summary>
         /// Shared by both tabs, so logging, settings and the error handler are set up once,
-        /// whichever Initialise button is pressed first.
+        /// whichever Initialise button is pressed first, and again after Doc Read's Shutdown.
         /// </summary>
         private bool prLoggingInitialised;
         private ReaderSettings puSettings;
@@ -272,6 +272,7 @@ namespace LowLevelExample.NET
             "EPC",
             "TID",
             "User"});
+			this.comboUHFMemoryBank.SelectedIndex = 0;
 			this.comboUHFMemoryBank.Location = new System.Drawing.Point(12, 248);
 			this.comboUHFMemoryBank.Name = "comboUHFMemoryBank";
 			this.comboUHFMemoryBank.Size = new System.Drawing.Size(121, 21);
@@ -415,20 +416,27 @@ namespace LowLevelExample.NET
             this.EnableControls(false);
 
             // This loads puSettings, which every module call below reads, so it must come first.
-            this.InitialiseErrorHandlerAndLogging();
+            // Each step runs only if the one before returned zero.
+            ErrorCode ec = this.InitialiseErrorHandlerAndLogging();
 
             // Initialise the camera
-            Camera.Initialise(ref this.puSettings.puCameraSettings, this.puSettings.puReaderDir, false);
+            if (ec == 0)
+                ec = Camera.Initialise(ref this.puSettings.puCameraSettings, this.puSettings.puReaderDir, false);
 
             // Initialise signals module
-            Signals.Initialise(this.puSettings.puReaderDir, this.puSettings.puCfgDir);
+            if (ec == 0)
+                ec = Signals.Initialise(this.puSettings.puReaderDir, this.puSettings.puCfgDir);
 
             // This module handles everything to do with the images after they're acquired
-            Imaging.Initialise(ref this.puSettings.puCameraSettings, this.puSettings.puReaderDir, ref this.puSettings.puDirtDetectSettings);
+            if (ec == 0)
+                ec = Imaging.Initialise(ref this.puSettings.puCameraSettings, this.puSettings.puReaderDir, ref this.puSettings.puDirtDetectSettings);
 
 
             // Signalled only after camera, signals and imaging are all initialised.
-            Signals.SignalEvent(this.puSettings.puSoundSettings, Signal.READY);
+            if (ec == 0)
+                Signals.SignalEvent(this.puSettings.puSoundSettings, Signal.READY);
+            else
+                System.Windows.Forms.MessageBox.Show("Unable to initialise - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 
             this.EnableControls(true);
         }
@@ -442,6 +450,7 @@ namespace LowLevelExample.NET
             Signals.Shutdown();
             Camera.Shutdown();
             Reader.ShutdownLogging();
+            this.prLoggingInitialised = false;
         }
 
 		/// <summary>
@@ -932,8 +941,10 @@ namespace LowLevelExample.NET
         {
             try
             {
-                // Each read replaces the image shown in the picture box.
+                // Each read replaces the image shown in the picture box, and frees the one before.
                 Bitmap image = Imaging.PtrToBitmap(aDataPtr);
+                if (this.VisibleImage.Image != null)
+                    this.VisibleImage.Image.Dispose();
                 this.VisibleImage.Image = image;
             }
 
