@@ -212,6 +212,7 @@ namespace SeldeLor
 		private void WriteToLog(string msg)
 		{
 			string path_log = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\daldaDor\\Log.txt";
+			Directory.CreateDirectory(Path.GetDirectoryName(path_log));
 			StreamWriter log = new StreamWriter(path_log,true);
 			string log_msg = DateTime.Now.ToString() + "\t" + msg;
 			log.WriteLine(log_msg);
@@ -284,7 +285,9 @@ namespace SeldeLor
 			string[] readers = null;
 			string readerNames;
 			uint cch = 0;
-			EstablishContext(SCOPE.System);
+			// One context serves every listing.
+			if (m_hContext == 0)
+				EstablishContext(SCOPE.System);
 
 			// First get buffer length
 			IntPtr ipMyReaders = IntPtr.Zero;

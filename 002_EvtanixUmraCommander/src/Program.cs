@@ -34,8 +34,9 @@ namespace Evtanix.Umra.Commander {
                 while (!isCommadRight) {
                     Console.WriteLine("Enter the command");
                     Console.Write("> ");
-                    // ReadLine returns null at end of input, so ToLower would throw here.
-                    command = Console.ReadLine().ToLower();
+                    // ReadLine returns null at end of input: then no command comes, and the tool ends.
+                    command = Console.ReadLine()?.ToLower();
+                    if (command == null) return;
                     // The string[] converts to object[] through array covariance, which selects
                     // this extension over any LINQ Contains.
                     isCommadRight = commands.Contains(command);
