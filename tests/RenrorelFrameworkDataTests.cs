@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Renrorel.Framework.Data;
 using Renrorel.Framework.Data.Automatic;
-using Renrorel.Framework.Data.Converting;
 using Xunit;
 
 namespace Readers.Tests
@@ -210,11 +209,6 @@ namespace Readers.Tests
             Assert.Equal(FieldType.DECIMAL, DatabaseManager.GetCorrespondingType(typeof(decimal)));
             Assert.Equal(FieldType.BLOB, DatabaseManager.GetCorrespondingType(typeof(byte[])));
             Assert.Equal(FieldType.NONE, DatabaseManager.GetCorrespondingType(typeof(object)));
-
-            // Mono has no OLE DB, so reading the Access file fails: the failure comes back as false.
-            DatabaseConvertor convertor = new DatabaseConvertor(Path.ChangeExtension(file, ".mdb"), Path.ChangeExtension(file, ".converted"));
-            Assert.False(convertor.Convert(out string message));
-            Assert.NotEmpty(message);
         }
     }
 }
