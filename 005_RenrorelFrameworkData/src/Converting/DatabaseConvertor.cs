@@ -80,9 +80,8 @@ namespace Renrorel.Framework.Data.Converting
 
             }
             catch { }
-            // Only Access2003ToSQLite does any work; any other value returns true with an empty
-            // message and copies nothing.
-            // A failure of the conversion returns false with its message.
+            // Only Access2003ToSQLite does any work, and its failure returns false with the message;
+            // any other value returns true with an empty message and copies nothing.
             switch (ConvertingType)
             {
                 case ConvertingType.Access2003ToSQLite:
