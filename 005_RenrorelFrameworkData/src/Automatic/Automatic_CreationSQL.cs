@@ -94,9 +94,10 @@ namespace Renrorel.Framework.Data.Automatic {
         public string GetCreationString() {
             string str = "";
             str += GetFieldName();
-            // The name is written as GetFieldName gives it, and auto-numbered columns get no size. For example, FieldName "name", VARCHAR, size 255
-            // and NotNull give "name VARCHAR (255) NOT NULL", while an auto-numbered INTEGER key
-            // "id" gives "id INTEGER PRIMARY KEY AUTOINCREMENT".
+            // The name is written as GetFieldName gives it, and auto-numbered columns get no size.
+            // For example, FieldName "name", VARCHAR, size 255 and NotNull give
+            // "name VARCHAR (255) NOT NULL", while an auto-numbered INTEGER key "id" gives
+            // "id INTEGER PRIMARY KEY AUTOINCREMENT".
             str += " " + GetDBTypeName() + (AutoIncrement ? "" : " (" + Size + ")");
             str += KeyPrimary ? " PRIMARY KEY" : "";
             str += AutoIncrement ? " AUTOINCREMENT" : "";
