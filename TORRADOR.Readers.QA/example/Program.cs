@@ -15,7 +15,7 @@ namespace TORRADOR.Readers.QA.Example
   {
     static void Main(string[] args)
     {
-      string docTypes = args.Length > 0 ? args[0] : "004_TORRADORReadersQA/example/sample/doctypes.txt";
+      string docTypes = args.Length > 0 ? args[0] : "TORRADOR.Readers.QA/example/sample/doctypes.txt";
       string logDir = args.Length > 1 ? args[1] : Path.GetTempPath();
       string log = Path.Combine(logDir, "qa-example.log");
       string audit = Path.Combine(logDir, "qa-example-audit.log");
