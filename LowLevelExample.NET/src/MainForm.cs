@@ -69,7 +69,7 @@ namespace LowLevelExample.NET
 
         // OCR
         private bool puTooLight;
-        private bool putUpsideDown;
+        private bool puUpsideDown;
         private int puThresholdUsed;
         private int puDirtPosition;
 				
@@ -383,22 +383,21 @@ namespace LowLevelExample.NET
 		// Common step for both Doc Read and UHF examples.
         private ErrorCode InitialiseErrorHandlerAndLogging()
         {
-            // Zero means success. A call after a successful first run does nothing and returns
-            // zero.
-            ErrorCode ec = 0;
+            // A call after a successful first run does nothing and returns NO_ERROR_OCCURRED.
+            ErrorCode ec = ErrorCode.NO_ERROR_OCCURRED;
 
             if (!this.prLoggingInitialised)
             {
-                // Each step runs only if the one before returned zero. The flag is set only when
+                // Each step runs only if the one before succeeded. The flag is set only when
                 // all steps succeed, so after a failure the next click repeats every step,
                 // including InitialiseLogging.
                 ec = TORRADOR.Readers.Modules.Reader.InitialiseLogging(true, 5, -1, "LowLevelExample.Net.log");
-                if (ec == 0)
+                if (ec == ErrorCode.NO_ERROR_OCCURRED)
                 {
                     // We also need to set these before calling initialise of the modules
                     ec = Reader.LoadSettings(out this.puSettings);
                 }
-                if (ec == 0)
+                if (ec == ErrorCode.NO_ERROR_OCCURRED)
                 {
                     // Set the error handler
                     Reader.SetErrorHandler(new ErrorDelegate(this.ErrorThreadHelperCallback), IntPtr.Zero);
@@ -416,24 +415,24 @@ namespace LowLevelExample.NET
             this.EnableControls(false);
 
             // This loads puSettings, which every module call below reads, so it must come first.
-            // Each step runs only if the one before returned zero.
+            // Each step runs only if the one before succeeded.
             ErrorCode ec = this.InitialiseErrorHandlerAndLogging();
 
             // Initialise the camera
-            if (ec == 0)
+            if (ec == ErrorCode.NO_ERROR_OCCURRED)
                 ec = Camera.Initialise(ref this.puSettings.puCameraSettings, this.puSettings.puReaderDir, false);
 
             // Initialise signals module
-            if (ec == 0)
+            if (ec == ErrorCode.NO_ERROR_OCCURRED)
                 ec = Signals.Initialise(this.puSettings.puReaderDir, this.puSettings.puCfgDir);
 
             // This module handles everything to do with the images after they're acquired
-            if (ec == 0)
+            if (ec == ErrorCode.NO_ERROR_OCCURRED)
                 ec = Imaging.Initialise(ref this.puSettings.puCameraSettings, this.puSettings.puReaderDir, ref this.puSettings.puDirtDetectSettings);
 
 
             // Signalled only after camera, signals and imaging are all initialised.
-            if (ec == 0)
+            if (ec == ErrorCode.NO_ERROR_OCCURRED)
                 Signals.SignalEvent(this.puSettings.puSoundSettings, Signal.READY);
             else
                 System.Windows.Forms.MessageBox.Show("Unable to initialise - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
@@ -486,12 +485,12 @@ namespace LowLevelExample.NET
 			// Buttons stay disabled while initialising and are re-enabled whatever the result.
 			EnableControls(false);
 			ErrorCode ec = this.InitialiseErrorHandlerAndLogging();
-			if (ec == 0)
+			if (ec == ErrorCode.NO_ERROR_OCCURRED)
 			{
 				this.txtUHFOutput.Text = this.txtUHFOutput.Text + "Initialising UHF...\r\n";
 				ec = TORRADOR.Readers.Modules.UHF.Initialise(ref this.puSettings.puUHFSettings);
 			}
-			if (ec != 0)
+			if (ec != ErrorCode.NO_ERROR_OCCURRED)
 			{
 				System.Windows.Forms.MessageBox.Show("Unable to initialise - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 			}
@@ -508,7 +507,7 @@ namespace LowLevelExample.NET
 			if (TORRADOR.Readers.Modules.UHF.IsInitialised())
 			{
 				ErrorCode ec = TORRADOR.Readers.Modules.UHF.Shutdown();
-				if (ec != 0)
+				if (ec != ErrorCode.NO_ERROR_OCCURRED)
 				{
 					System.Windows.Forms.MessageBox.Show("Unable to shutdown - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 				} 
@@ -521,7 +520,7 @@ namespace LowLevelExample.NET
 
 		private void buttonGetEPC_Click(object sender, System.EventArgs e)
 		{
-			// A nonzero code only means the command was not queued. The data arrives later through
+			// Any other code only means the command was not queued. The data arrives later through
 			// DataCallbackThreadHelper, tagged with SEQ_NO_UHF_GETEPC.
 			ErrorCode ec = TORRADOR.Readers.Modules.UHF.GetEPC(
 				false, // asynchronous
@@ -531,7 +530,7 @@ namespace LowLevelExample.NET
                 null,
                 new EventDelegate(this.EventCallbackThreadHelper)
 				);
-			if (ec != 0)
+			if (ec != ErrorCode.NO_ERROR_OCCURRED)
 			{
 				System.Windows.Forms.MessageBox.Show("Unable to queue GetEPC command - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 			}
@@ -645,20 +644,20 @@ namespace LowLevelExample.NET
 				{
 					// Nibbles 10 to 15 plus 0x37 give 0x41 to 0x46, the ASCII letters 'A' to 'F'.
 					// For example, 10 + 0x37 = 0x41.
-					convArray[0] = (byte)(convArray[0] + (byte)(0x37));
+					convArray[0] = (byte)(convArray[0] + 0x37);
 				}
 				else
 				{
 					// Nibbles 0 to 9 plus 0x30 give the ASCII digits '0' to '9'.
-					convArray[0] = (byte)(convArray[0] + (byte)(0x30));
+					convArray[0] = (byte)(convArray[0] + 0x30);
 				}
 				if (convArray[1] > 9)
 				{
-					convArray[1] = (byte)(convArray[1] + (byte)(0x37));
+					convArray[1] = (byte)(convArray[1] + 0x37);
 				}
 				else
 				{
-					convArray[1] = (byte)(convArray[1] + (byte)(0x30));
+					convArray[1] = (byte)(convArray[1] + 0x30);
 				}
 				// The separator goes before every byte except the first, so there is no leading or
 				// trailing space.
@@ -683,7 +682,7 @@ namespace LowLevelExample.NET
                 new EventDelegate(this.EventCallbackThreadHelper),
                 p_tag_id
 				);
-			if (ec != 0)
+			if (ec != ErrorCode.NO_ERROR_OCCURRED)
 			{
 				System.Windows.Forms.MessageBox.Show("Unable to queue GetTID command - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 			}
@@ -708,7 +707,7 @@ namespace LowLevelExample.NET
                 new EventDelegate(this.EventCallbackThreadHelper),
                 p_tag_id
 				);
-			if (ec != 0)
+			if (ec != ErrorCode.NO_ERROR_OCCURRED)
 			{
 				System.Windows.Forms.MessageBox.Show("Unable to queue GetMemoryBankData command - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 			}
@@ -728,7 +727,7 @@ namespace LowLevelExample.NET
                 null,
                 new EventDelegate(this.EventCallbackThreadHelper)
 				);
-			if (ec != 0)
+			if (ec != ErrorCode.NO_ERROR_OCCURRED)
 			{
 				System.Windows.Forms.MessageBox.Show("Unable to queue GetTagsInField command - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 			}
@@ -750,7 +749,7 @@ namespace LowLevelExample.NET
                 null,
                 new EventDelegate(this.EventCallbackThreadHelper)
 				);
-			if (ec != 0)
+			if (ec != ErrorCode.NO_ERROR_OCCURRED)
 			{
 				System.Windows.Forms.MessageBox.Show("Unable to queue GetTagMemoryFromMap command - ErrorCode [" + ec + "]", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
 			}
@@ -847,7 +846,7 @@ namespace LowLevelExample.NET
                 // Check for double light camera,
                 if (aSequenceNum == visibleSeqNo && this.puSettings.puCameraSettings.puUseTrueColour)
                 {
-                    options |= (int)(PostProcessOption.POSTPROCESS_COLOUR | PostProcessOption.POSTPROCESS_INDIVIDUAL_CORRECTION);
+                    options |= PostProcessOption.POSTPROCESS_COLOUR | PostProcessOption.POSTPROCESS_INDIVIDUAL_CORRECTION;
                     options &= ~PostProcessOption.POSTPROCESS_GREYSCALE;
                 }
 
@@ -918,7 +917,7 @@ namespace LowLevelExample.NET
                                          ref this.puSettings.puOcrUserSettings,
                                          ref this.puDocPosition,
                                          ref this.puTooLight,
-                                         ref this.putUpsideDown,
+                                         ref this.puUpsideDown,
                                          ref this.puThresholdUsed,
                                          new DataDelegate(this.OCRThreadHelperCallback),
                                          IntPtr.Zero, // Callback parameter
