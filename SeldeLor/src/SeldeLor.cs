@@ -260,8 +260,7 @@ namespace SeldeLor
 				if (m_nLastError != 0)
 				{
 					string errorMsg = "SCardEstablishContext error: " + m_nLastError;
-					SCardException x = new SCardException(errorMsg, m_nLastError);
-					throw x;
+					throw new SCardException(errorMsg, m_nLastError);
 				}
 				m_hContext = (uint)Marshal.ReadInt32(ipMyContext);
 			}
@@ -295,8 +294,7 @@ namespace SeldeLor
 			if (m_nLastError != 0)
 			{
 				string errorMsg = "SCardListReaders error: ";
-				SCardException x = new SCardException(errorMsg, m_nLastError);
-				throw x;
+				throw new SCardException(errorMsg, m_nLastError);
 			}
 
 			try
@@ -336,7 +334,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG1: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}		
 		}
 
@@ -353,7 +351,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG2: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}		
 		}
 
@@ -370,7 +368,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG3: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}		
 		}
 
@@ -387,7 +385,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG4: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}		
 		}
 		/**
@@ -403,7 +401,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG6: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}		
 		}
 
@@ -420,7 +418,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG11: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}		
 		}
 
@@ -437,7 +435,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG12: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}		
 		}
 
@@ -454,7 +452,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG13: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}	
 		}
 
@@ -471,7 +469,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG14: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}	
 		}
 
@@ -488,7 +486,7 @@ namespace SeldeLor
 			catch (Exception ex)
 			{
 				WriteToLog("Error reading DG15: " + ex.Message);
-                return -1;
+                return (int)DG_RETURN_CODES.DG_READ_ERROR;
 			}	
 		}
 
