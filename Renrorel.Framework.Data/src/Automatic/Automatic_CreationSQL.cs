@@ -113,10 +113,10 @@ namespace Renrorel.Framework.Data.Automatic {
             // DatabaseManager.Keywords, is wrapped in brackets. For example, "order date" becomes
             // "[order date]".
             string str = FieldName.Trim();
-            bool flag = false;
-            if (str.Contains(" ")) flag = true;
-            if (!flag) if (DatabaseManager.Keywords.Contains(str.ToUpper())) flag = true;
-            if (flag) str = "[" + str + "]";
+            bool bracketed = false;
+            if (str.Contains(" ")) bracketed = true;
+            if (!bracketed) if (DatabaseManager.Keywords.Contains(str.ToUpper())) bracketed = true;
+            if (bracketed) str = "[" + str + "]";
 
             return str;
         }

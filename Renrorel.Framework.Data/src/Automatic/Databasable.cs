@@ -112,9 +112,9 @@ namespace Renrorel.Framework.Data.Automatic
                 object[] attributes = property.GetCustomAttributes(true);
                 if (attributes.Count() > 0)
                 {
-                    foreach (object attribute01 in attributes)
+                    foreach (object customAttribute in attributes)
                     {
-                        DatabaseFieldPropertyAttribute attribute = attribute01 as DatabaseFieldPropertyAttribute;
+                        DatabaseFieldPropertyAttribute attribute = customAttribute as DatabaseFieldPropertyAttribute;
                         if (attribute != null)
                         {
                             FieldInfo info = attribute.FieldInfo;
@@ -156,9 +156,9 @@ namespace Renrorel.Framework.Data.Automatic
                 object[] attributes = property.GetCustomAttributes(true);
                 if (attributes.Count() > 0)
                 {
-                    foreach (object attribute01 in attributes)
+                    foreach (object customAttribute in attributes)
                     {
-                        DatabaseFieldPropertyAttribute attribute = attribute01 as DatabaseFieldPropertyAttribute;
+                        DatabaseFieldPropertyAttribute attribute = customAttribute as DatabaseFieldPropertyAttribute;
 
                         if (attribute != null)
                         {
@@ -195,9 +195,9 @@ namespace Renrorel.Framework.Data.Automatic
                 object[] attributes = property.GetCustomAttributes(true);
                 if (attributes.Count() > 0)
                 {
-                    foreach (object attribute01 in attributes)
+                    foreach (object customAttribute in attributes)
                     {
-                        DatabaseFieldPropertyAttribute attribute = attribute01 as DatabaseFieldPropertyAttribute;
+                        DatabaseFieldPropertyAttribute attribute = customAttribute as DatabaseFieldPropertyAttribute;
                         if (attribute != null)
                         {
                             FieldInfo info = attribute.FieldInfo;
@@ -239,14 +239,13 @@ namespace Renrorel.Framework.Data.Automatic
                 object[] attributes = property.GetCustomAttributes(true);
                 if (attributes.Count() > 0)
                 {
-                    foreach (object attribute01 in attributes)
+                    foreach (object customAttribute in attributes)
                     {
-                        DatabaseFieldPropertyAttribute attribute = attribute01 as DatabaseFieldPropertyAttribute;
+                        DatabaseFieldPropertyAttribute attribute = customAttribute as DatabaseFieldPropertyAttribute;
                         if (attribute != null)
                         {
                             FieldInfo info = attribute.FieldInfo;
 
-                            String theName = info.FieldName.ToUpper().Trim();
                             try
                             {
                                 this.GetFieldByName(info.FieldName).Value = r[this.BasicName + info.FieldName];

@@ -111,8 +111,7 @@ namespace Renrorel.Framework.Data.Automatic
         }
         public bool UpdateItem(D item)
         {
-            bool res = item.Update();
-            return res;
+            return item.Update();
         }
         public void RemoveAndUpdate(D item)
         {
@@ -201,7 +200,6 @@ namespace Renrorel.Framework.Data.Automatic
         internal List<D> GetListAccordingToSearch(string text, params object[] parameters)
         {
             List<D> res = new List<D>();
-            res.Clear();
             foreach (D item in Items)
                 if (item.MatchSearch(text, parameters)) res.Add(item);
             return res;

@@ -177,7 +177,7 @@ namespace Renrorel.Framework.Data.Converting
                 {
                     // Fill loads the whole table into memory before any row is written.
                     oledbAdapter.Fill(dt);
-                    foreach (DataRow myField in dt.Rows)
+                    foreach (DataRow row in dt.Rows)
                     {
                         using SQLiteCommand cmd = new SQLiteCommand();
 
@@ -188,7 +188,7 @@ namespace Renrorel.Framework.Data.Converting
                             fieldsWithValues.Add(new FieldWithValue
                             {
                                 FieldInfo = fi,
-                                Value = myField[fi.FieldName]
+                                Value = row[fi.FieldName]
                             });
                         }
 
