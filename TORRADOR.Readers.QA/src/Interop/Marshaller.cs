@@ -391,34 +391,22 @@ namespace TORRADOR.Readers.QA.Interop
         /// </summary>
         internal static TestResult PtrToTestResult(IntPtr aDataPtr, int aDataLength)
         {
-            TestResult native = (TestResult)Marshal.PtrToStructure(aDataPtr, typeof(TestResult));
-            TestResult managed = native;
-
-            return managed;
+            return (TestResult)Marshal.PtrToStructure(aDataPtr, typeof(TestResult));
         }
 
         internal static TravelDocType PtrToQATravelDocType(IntPtr aDataPtr, int aDataLength)
         {
-            TravelDocType native = (TravelDocType)Marshal.PtrToStructure(aDataPtr, typeof(TravelDocType));
-            TravelDocType managed = native;
-
-            return managed;
+            return (TravelDocType)Marshal.PtrToStructure(aDataPtr, typeof(TravelDocType));
         }
 
         internal static CodelineTestResult PtrToQACodelineResult(IntPtr aDataPtr, int aDataLength)
         {
-            CodelineTestResult native = (CodelineTestResult)Marshal.PtrToStructure(aDataPtr, typeof(CodelineTestResult));
-            CodelineTestResult managed = native;
-
-            return managed;
+            return (CodelineTestResult)Marshal.PtrToStructure(aDataPtr, typeof(CodelineTestResult));
         }
 
         internal static DecodedDG1Data PtrToDG1Data(IntPtr aDataPtr, int aDataLength)
         {
-            DecodedDG1Data native = (DecodedDG1Data)Marshal.PtrToStructure(aDataPtr, typeof(DecodedDG1Data));
-            DecodedDG1Data managed = native;
-
-            return managed;
+            return (DecodedDG1Data)Marshal.PtrToStructure(aDataPtr, typeof(DecodedDG1Data));
         }
     }
 }
