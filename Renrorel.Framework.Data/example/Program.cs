@@ -52,7 +52,7 @@ namespace Renrorel.Framework.Data.Example
             new SQLiteCommand("CREATE TABLE tblContacts (ContactID INTEGER PRIMARY KEY AUTOINCREMENT, ContactName TEXT, ContactKind INTEGER, ContactPhoto TEXT)", connection).ExecuteNonQuery();
             DatabasablesListManager<Contact> manager = new DatabasablesListManager<Contact>(connection);
 
-            Console.WriteLine("1. Save");
+            Console.WriteLine("Save");
             Contact ada = manager.CreateNewItem();
             ada.Name = "Ada";
             ada.Kind = ContactKind.Colleague;
@@ -68,12 +68,12 @@ namespace Renrorel.Framework.Data.Example
                 c.Save();
             }
 
-            Console.WriteLine("2. Delete");
+            Console.WriteLine("Delete");
             Contact edsger = manager.Items[3];
             edsger.Delete();
             Console.WriteLine(" deleted " + edsger.Name + ", manager holds " + manager.Items.Count);
 
-            Console.WriteLine("3. Load");
+            Console.WriteLine("Load");
             Console.WriteLine(" all: " + string.Join(", ", (object[])manager.LoadItemsFromDataBase()));
             Console.WriteLine(" condition ContactName LIKE 'A%': " + string.Join(", ", (object[])manager.LoadItemsFromDataBase("ContactName LIKE 'A%'")));
             Console.WriteLine(" limit 2: " + string.Join(", ", (object[])manager.LoadItemsFromDataBase("", 2)));
@@ -89,7 +89,7 @@ namespace Renrorel.Framework.Data.Example
             transaction.Commit();
             manager.DBTransaction = null;
 
-            Console.WriteLine("4. FillListBox (\"a\", Grace selected, then \"r\") and FillComboBox (\"a\")");
+            Console.WriteLine("FillListBox (\"a\", Grace selected, then \"r\") and FillComboBox (\"a\")");
             ListBox list = new ListBox();
             manager.FillListBox(list, "a");
             list.SelectedItem = manager.Items.Find(c => c.Name == "Grace");
@@ -103,11 +103,11 @@ namespace Renrorel.Framework.Data.Example
             foreach (object o in combo.Items) Console.Write(" " + o);
             Console.WriteLine();
 
-            Console.WriteLine("5. Image and enum read back");
+            Console.WriteLine("Image and enum read back");
             Contact loaded = manager.LoadItemsFromDataBase("ContactID=" + ada.ID)[0];
             Console.WriteLine(" " + loaded.Name + ": kind " + loaded.Kind + ", photo " + loaded.Photo.Width + "x" + loaded.Photo.Height);
 
-            Console.WriteLine("6. FieldInfo");
+            Console.WriteLine("FieldInfo");
             FieldInfo id = new FieldInfo("ID", FieldType.INTEGER, 255, true, true);
             FieldInfo order = new FieldInfo("order", FieldType.VARCHAR, 40, false, false, false, null, true);
             Console.WriteLine(" " + id.GetCreationString() + " / " + order.GetCreationString());

@@ -22,18 +22,18 @@ namespace TORRADOR.Readers.QA.Example
       File.Delete(log);
       File.Delete(audit);
 
-      Console.WriteLine("5. EnableLogging / EnableAuditLogging on: " + Reader.EnableLogging(true, 5, -1, log) + ", " + Reader.EnableAuditLogging(true, audit));
-      Run("1. Initialise", () => NonBlockingReader.Initialise(docTypes, OnData, OnEvent, OnError, OnProgress));
-      Run("2. NBM_RequestTravelDocList", () => NonBlockingReader.NBM_RequestTravelDocList());
-      Run("3. NBM_QADocumentsPlacedOnScanner(0)", () => NonBlockingReader.NBM_QADocumentsPlacedOnScanner(0));
-      Run("4. NBM_SetDocumentQAResult(true)", () => NonBlockingReader.NBM_SetDocumentQAResult(true));
-      Run("   NBM_SetDocumentQAResult(false)", () => NonBlockingReader.NBM_SetDocumentQAResult(false));
-      Run("1. Initialise with the event callback only (data and progress are dropped)", () => NonBlockingReader.Initialise(docTypes, null, OnEvent, null, null));
-      Run("   NBM_QADocumentsPlacedOnScanner(0)", () => NonBlockingReader.NBM_QADocumentsPlacedOnScanner(0));
+      Console.WriteLine("EnableLogging / EnableAuditLogging on: " + Reader.EnableLogging(true, 5, -1, log) + ", " + Reader.EnableAuditLogging(true, audit));
+      Run("Initialise", () => NonBlockingReader.Initialise(docTypes, OnData, OnEvent, OnError, OnProgress));
+      Run("NBM_RequestTravelDocList", () => NonBlockingReader.NBM_RequestTravelDocList());
+      Run("NBM_QADocumentsPlacedOnScanner(0)", () => NonBlockingReader.NBM_QADocumentsPlacedOnScanner(0));
+      Run("NBM_SetDocumentQAResult(true)", () => NonBlockingReader.NBM_SetDocumentQAResult(true));
+      Run("NBM_SetDocumentQAResult(false)", () => NonBlockingReader.NBM_SetDocumentQAResult(false));
+      Run("Initialise with the event callback only (data and progress are dropped)", () => NonBlockingReader.Initialise(docTypes, null, OnEvent, null, null));
+      Run("NBM_QADocumentsPlacedOnScanner(0)", () => NonBlockingReader.NBM_QADocumentsPlacedOnScanner(0));
 
       string message;
       ErrorCode code = Reader.GetErrorMessage(ErrorCode.ERROR_NO_DOCUMENT, out message);
-      Console.WriteLine("6. GetErrorMessage(ERROR_NO_DOCUMENT): " + code + ", \"" + message + "\"");
+      Console.WriteLine("GetErrorMessage(ERROR_NO_DOCUMENT): " + code + ", \"" + message + "\"");
 
       string document = Environment.GetEnvironmentVariable("RTQA_SCANNER_DOCUMENT");
       string image = document == null ? null : Path.Combine(document, "vis.bmp");
@@ -43,15 +43,15 @@ namespace TORRADOR.Readers.QA.Example
         byte[] png;
         Bitmap bitmap;
         code = Reader.ImageConvertFomat(ImageFormat.PNG, bmp, out png);
-        Console.WriteLine("7. ImageConvertFomat(PNG) to bytes: " + code + ", " + png.Length + " bytes, PNG signature " + (png[1] == 'P' && png[2] == 'N' && png[3] == 'G'));
+        Console.WriteLine("ImageConvertFomat(PNG) to bytes: " + code + ", " + png.Length + " bytes, PNG signature " + (png[1] == 'P' && png[2] == 'N' && png[3] == 'G'));
         code = Reader.ImageConvertFomat(ImageFormat.PNG, bmp, out bitmap);
-        Console.WriteLine("   ImageConvertFomat(PNG) to a Bitmap: " + code + ", " + bitmap.Width + "x" + bitmap.Height + ", top left " + bitmap.GetPixel(0, 0));
+        Console.WriteLine("ImageConvertFomat(PNG) to a Bitmap: " + code + ", " + bitmap.Width + "x" + bitmap.Height + ", top left " + bitmap.GetPixel(0, 0));
         code = Reader.ImageConvertFomat(ImageFormat.NONE, png, out bitmap);
-        Console.WriteLine("   ImageConvertFomat(NONE) to a Bitmap: " + code + ", " + (bitmap == null ? "nothing converted" : "a bitmap"));
+        Console.WriteLine("ImageConvertFomat(NONE) to a Bitmap: " + code + ", " + (bitmap == null ? "nothing converted" : "a bitmap"));
       }
 
-      Console.WriteLine("5. EnableLogging / EnableAuditLogging off: " + Reader.EnableLogging(false, 0, 0, null) + ", " + Reader.EnableAuditLogging(false, null));
-      Console.WriteLine("8. Terminate: " + Reader.Terminate());
+      Console.WriteLine("EnableLogging / EnableAuditLogging off: " + Reader.EnableLogging(false, 0, 0, null) + ", " + Reader.EnableAuditLogging(false, null));
+      Console.WriteLine("Terminate: " + Reader.Terminate());
       Console.WriteLine("log:");
       Console.Write(File.ReadAllText(log));
       Console.WriteLine("audit log:");
