@@ -520,7 +520,7 @@ namespace LowLevelExample.NET
 
 		private void buttonGetEPC_Click(object sender, System.EventArgs e)
 		{
-			// Any other code only means the command was not queued. The data arrives later through
+			// An error code only means the command was not queued. The data arrives later through
 			// DataCallbackThreadHelper, tagged with SEQ_NO_UHF_GETEPC.
 			ErrorCode ec = TORRADOR.Readers.Modules.UHF.GetEPC(
 				false, // asynchronous
